@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Web.Script.Serialization;
+using System.Windows.Automation;
+using System.Windows.Forms;
 
 namespace SolneNix
 {
@@ -82,6 +86,26 @@ namespace SolneNix
             }
             finally { mutex.Dispose(); }
         }
+    }
+
+    /// <summary>
+    /// Off comes first, so an unset field defaults to Off.
+    /// </summary>
+    internal enum GlowMode
+    {
+        Off,
+        Working,
+        Waiting,
+        Paused
+    }
+
+    /// <summary>
+    /// An unset value defaults to Reconnect.
+    /// </summary>
+    internal enum On4426
+    {
+        Reconnect,
+        Reset
     }
 
     // -- persistence: the tunnel token is a secret, so the stored copy is encrypted ----

@@ -224,9 +224,9 @@ namespace SolneNix {
                 throw new ArgumentException("that file name can't be used");
             }
             string full = Path.GetFullPath(Path.Combine(dir, part));
-            // The trailing backslash makes a sibling folder fail the prefix test. A seat "ab" must
+            // The trailing separator makes a sibling folder fail the prefix test. A seat "ab" must
             // not accept a path under "abc".
-            string root = Path.GetFullPath(Root).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) {
                 throw new ArgumentException("outside Pelnevio's folder");
             }

@@ -1,0 +1,8 @@
+namespace SolneNix
+{
+    static class Input
+    {
+        // The server's name for the Windows key.
+        public const string WinKeyAlias = "cmd";
+    }
+}
