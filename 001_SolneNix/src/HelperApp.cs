@@ -79,7 +79,7 @@ namespace SolneNix
                 + (open ? " - connected" : " - not connected")));
         }
 
-        void Quit()
+        internal void Quit()
         {
             quitting = true;
             loopback.Stop();
