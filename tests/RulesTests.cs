@@ -132,7 +132,7 @@ public sealed class RulesTests
   }
 
   [Fact]
-  public void Connect_Listener_AsksOneAtATime_AndPassesTheAnswerOn()
+  public async Task Connect_Listener_AsksOneAtATime_AndPassesTheAnswerOn()
   {
     var asked = new List<string>();
     string answer = "Refused here";
@@ -157,7 +157,7 @@ public sealed class RulesTests
       Assert.True(entered.Wait(10000));
       Assert.Equal(429, Get(lc.Port, line, referer).code);
       release.Set();
-      var refused = first.Result;
+      var refused = await first;
       Assert.Equal(400, refused.code);
       Assert.Contains("Refused here", refused.body);
       Assert.Equal(new[] { "https://acme.pelnevio.ai|a b+c d|https://acme.pelnevio.ai:8443" }, asked);
