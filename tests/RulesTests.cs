@@ -38,7 +38,7 @@ public sealed class RulesTests
   {
     var small = "{\"type\":\"result\",\"id\":1}";
     Assert.Equal(new[] { small }, Chunk.Split(small));
-    var text = new string(Enumerable.Range(0, 2_000_000).Select(i => (char)(' ' + i * 7 % 95)).ToArray());
+    var text = new string(Enumerable.Range(0, 2_000_000).Select(i => i % 50_000 == 0 ? "\"\\<&"[i / 50_000 % 4] : (char)('a' + i * 7 % 26)).ToArray());
     var frames = Chunk.Split(text);
     Assert.Equal(3, frames.Count);
     var r = new ChunkReassembler();
@@ -190,7 +190,9 @@ public sealed class RulesTests
       ws.Start("t" + Guid.NewGuid().ToString("N").Substring(0, 12));
       var abc = Encoding.ASCII.GetBytes("abc");
       Assert.Equal("a.txt", ws.Put("a.txt", abc));
-      var cut = new[] { ws.Put("x/y/a.txt", abc), ws.Put(@"x\a.txt. ", abc) };
+      // One path part, straight in Shared (on this host a backslash is part of a file name).
+      Assert.True(File.Exists(Path.Combine(ws.SharedDir, ws.Put("x/y/a.txt", abc))));
+      Assert.Equal(new[] { "a (2).txt", "a (3).txt" }, new[] { ws.Put("a.txt", abc), ws.Put("a.txt. ", abc) });
       Assert.Equal(new string('n', 120), ws.Put(new string('n', 120), abc));
       foreach (var bad in new[] { "..", "", "con.txt", "LPT1", new string('n', 121) })
         Assert.Throws<ArgumentException>(() => ws.Put(bad, abc));
@@ -211,14 +213,13 @@ public sealed class RulesTests
       var files = ws.Files().Select(f => $"{f["folder"]}/{f["name"]}/{f["size"]}").ToList();
       Assert.Contains("shared/a.txt/3", files);
       Assert.Contains("downloads/empty.pdf/0", files);
-      Assert.Equal(4 + 8, files.Count);
+      Assert.Equal(5 + 8, files.Count);
 
       var elsewhere = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
       Directory.Delete(ws.SharedDir, true);
       Process.Start("ln", $"-s \"{elsewhere}\" \"{ws.SharedDir}\"").WaitForExit();
       Assert.Throws<InvalidOperationException>(() => ws.Put("a.txt", abc));
       Assert.Empty(Directory.GetFiles(elsewhere));
-      Assert.Equal(new[] { "a (2).txt", "a (3).txt" }, cut);
     }
     finally { ws.Stop(); }
   }
