@@ -46,7 +46,7 @@ public sealed class MivaFenTests
   });
 
   [Fact]
-  public void Navigation_InsideStaysInTheWindow_OutsideGoesToTheBrowser() => Ui.Run(() =>
+  public void Navigation_InsideStaysInTheWindow_OutsideLeavesIt() => Ui.Run(() =>
   {
     using var main = new MainForm(Firm);
     main.Show();
