@@ -40,6 +40,13 @@ public sealed class SealTests
   [Fact]
   public void Gcm_RoundTrips_AndRefusesAnyChangedInput()
   {
+    // Known answer from another AES-GCM implementation, with Seal's nonce and AAD layout.
+    var hello = Encoding.UTF8.GetBytes("{\"type\":\"hello\"}");
+    var kat = Hex("5131a9ffa7fddd0ea5869c8f132ae5730d14e2b3d2abf0f4548b7b12890fbd9f");
+    var k0 = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
+    Assert.Equal(kat, Seal.Encrypt(k0, Seal.C2S, "d1", 5, hello, 2));
+    Assert.Equal(hello, Seal.Decrypt(k0, Seal.C2S, "d1", 5, kat, 2));
+
     var key = Rand(32);
     var dev = Dev();
     var plain = Encoding.UTF8.GetBytes("{\"type\":\"result\"}");
