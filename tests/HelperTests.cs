@@ -69,20 +69,6 @@ public sealed class HelperTests
     foreach (var f in Application.OpenForms.OfType<LayeredForm>().ToArray()) f.Close();
   }
 
-  // Answers the question on screen as a user would: the Yes or No button of the open dialog.
-  static Timer Answer(string button)
-  {
-    var t = new Timer { Interval = 100 };
-    t.Tick += (_, _) =>
-    {
-      var b = Application.OpenForms.Cast<Form>().SelectMany(Ui.All).OfType<Button>()
-        .FirstOrDefault(x => x.Text.Replace("&", "") == button);
-      b?.PerformClick();
-    };
-    t.Start();
-    return t;
-  }
-
   static string Get(int port, string pathAndQuery, string? referer)
   {
     using var c = new TcpClient("127.0.0.1", port);
@@ -102,14 +88,14 @@ public sealed class HelperTests
     try
     {
       var connect = "/connect?server=http%3A%2F%2F127.0.0.1%3A8765%2F&key=T1";
-      using (Answer("No"))
+      using (Ui.Press("No"))
       {
         var no = Task.Run(() => Get(LoopbackConnect.BasePort, connect, "http://127.0.0.1:8765/app"));
         Ui.Until(() => no.IsCompleted, "the question is answered No");
         Assert.Contains("400 Error", no.Result);
         Assert.Contains("This PC was not connected.", no.Result);
       }
-      using (Answer("Yes"))
+      using (Ui.Press("Yes"))
       {
         var yes = Task.Run(() => Get(LoopbackConnect.BasePort, connect, "http://127.0.0.1:8765/app"));
         Ui.Until(() => yes.IsCompleted, "the question is answered Yes");

@@ -1,7 +1,9 @@
 #nullable enable
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using MivaFen;
@@ -70,6 +72,11 @@ public sealed class MivaFenTests
     Click(main, "Outside page, new window");
     Application.DoEvents();
     Assert.Single(Windows());
+
+    // "Change firm address" forgets the saved address, so the next start asks again.
+    Program.SaveFirm(Firm);
+    using (Ui.Press("OK")) main.ContextMenuStrip!.Items[0].PerformClick();
+    Assert.Null(Program.SavedFirm());
   });
 
   [Theory]
@@ -102,6 +109,47 @@ public sealed class MivaFenTests
     Assert.Equal(inside, Program.Inside(new Uri(url), Firm));
     Assert.Equal(helper, Program.HelperConnect(new Uri(url)));
   }
+
+  [Fact]
+  public void Start_LaunchesTheHelperBesideIt_UnlessTurnedOff()
+  {
+    Program.SaveFirm(Firm);
+    try
+    {
+      Assert.True(Launched(false), "the helper starts with the app");
+      Assert.False(Launched(true), "PELNEVIO_NO_DESK_HELPER=1 keeps it off");
+    }
+    finally { Program.ForgetFirm(); }
+  }
+
+  static bool Launched(bool off)
+  {
+    var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../002_MivaFen/bin/Debug/net48/MivaFen.exe"));
+    var psi = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false };
+    if (off) psi.EnvironmentVariables["PELNEVIO_NO_DESK_HELPER"] = "1";
+    using var app = Process.Start(psi);
+    try
+    {
+      var end = DateTime.UtcNow.AddSeconds(off ? 5 : 20);
+      while (DateTime.UtcNow < end)
+      {
+        if (Helpers().Any()) return true;
+        Thread.Sleep(200);
+      }
+      return false;
+    }
+    finally
+    {
+      foreach (var h in Helpers()) h.Kill();
+      app.Kill();
+    }
+  }
+
+  // Mono names every Mono program mono-sgen, so the helper is found by its command line.
+  static Process[] Helpers() => Directory.GetDirectories("/proc")
+    .Where(d => int.TryParse(Path.GetFileName(d), out _))
+    .Where(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains("helper/SolneNix.exe"); } catch (IOException) { return false; } })
+    .Select(d => Process.GetProcessById(int.Parse(Path.GetFileName(d)))).ToArray();
 
   static MainForm[] Windows() => Application.OpenForms.OfType<MainForm>().ToArray();
 

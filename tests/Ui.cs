@@ -52,5 +52,15 @@ static class Ui
     }
   }
 
+  // Answers a question on screen as a user would: presses that button of the open dialog.
+  public static System.Windows.Forms.Timer Press(string button)
+  {
+    var t = new System.Windows.Forms.Timer { Interval = 100 };
+    t.Tick += (_, _) => Application.OpenForms.Cast<Form>().SelectMany(All).OfType<Button>()
+      .FirstOrDefault(x => x.Text.Replace("&", "") == button)?.PerformClick();
+    t.Start();
+    return t;
+  }
+
   public static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x)).ToArray();
 }
