@@ -55,9 +55,10 @@ public sealed class HelperTests
         Assert.All(strips, s => Assert.True(s.Visible && s.BackColor == EdgeGlow.ColorOf(mode)));
       }
       Assert.Equal(3, new[] { GlowMode.Working, GlowMode.Waiting, GlowMode.Paused }.Select(EdgeGlow.ColorOf).Distinct().Count());
+      var dim = strips[0].Opacity;
       glow.Flash();
-      Assert.All(strips, s => Assert.Equal(1.0, s.Opacity));
-      Ui.Until(() => strips.All(s => s.Opacity < 1.0), "the flash fades");
+      Assert.All(strips, s => Assert.True(s.Opacity > dim));
+      Ui.Until(() => strips.All(s => s.Opacity == dim), "the flash fades");
       glow.SetMode(GlowMode.Off);
       Assert.All(strips, s => Assert.False(s.Visible));
       CloseOverlays();

@@ -9,7 +9,8 @@ namespace SolneNix
     class EdgeGlow
     {
         const int Thickness = 6;
-        const double Dim = 0.75;
+        // The flash stays below 1: at full opacity WinForms stops updating the layered window.
+        const double Dim = 0.75, Bright = 0.99;
 
         internal sealed class Strip : LayeredForm
         {
@@ -68,7 +69,7 @@ namespace SolneNix
         public void Flash()
         {
             if (!strips[0].Visible) return;
-            foreach (var x in strips) x.Opacity = 1.0;
+            foreach (var x in strips) x.Opacity = Bright;
             flash.Stop();
             flash.Start();
         }
