@@ -70,16 +70,6 @@ public sealed class HelperTests
     foreach (var f in Application.OpenForms.OfType<LayeredForm>().ToArray()) f.Close();
   }
 
-  static string Get(int port, string pathAndQuery, string? referer)
-  {
-    using var c = new TcpClient("127.0.0.1", port);
-    var s = c.GetStream();
-    var req = Encoding.ASCII.GetBytes($"GET {pathAndQuery} HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\n"
-      + (referer == null ? "" : $"Referer: {referer}\r\n") + "\r\n");
-    s.Write(req, 0, req.Length);
-    return new StreamReader(s).ReadToEnd();
-  }
-
   [Fact]
   public void ConnectThisPc_AsksOnScreen_SavesTheSettingsAndShowsTheCode() => Ui.Run(() =>
   {
@@ -88,19 +78,20 @@ public sealed class HelperTests
     var app = new HelperApp();
     try
     {
-      var connect = "/connect?server=http%3A%2F%2F127.0.0.1%3A8765%2F&key=T1";
+      const string connect = "GET /connect?server=http%3A%2F%2F127.0.0.1%3A8765%2F&key=T1", referer = "Referer: http://127.0.0.1:8765/app\r\n";
       using (Ui.Press("No"))
       {
-        var no = Task.Run(() => Get(LoopbackConnect.BasePort, connect, "http://127.0.0.1:8765/app"));
+        var no = Task.Run(() => RulesTests.Get(LoopbackConnect.BasePort, connect, referer));
         Ui.Until(() => no.IsCompleted, "the question is answered No");
-        Assert.Contains("400 Error", no.Result);
-        Assert.Contains("This PC was not connected.", no.Result);
+        Assert.Equal(400, no.Result.code);
+        Assert.Contains("This PC was not connected.", no.Result.body);
       }
       using (Ui.Press("Yes"))
       {
-        var yes = Task.Run(() => Get(LoopbackConnect.BasePort, connect, "http://127.0.0.1:8765/app"));
+        var yes = Task.Run(() => RulesTests.Get(LoopbackConnect.BasePort, connect, referer));
         Ui.Until(() => yes.IsCompleted, "the question is answered Yes");
-        Assert.Contains("Almost done.", yes.Result);
+        Assert.Equal(200, yes.Result.code);
+        Assert.Contains("Almost done.", yes.Result.body);
       }
       // What the next start loads.
       var c = Config.Load();

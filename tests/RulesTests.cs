@@ -99,7 +99,8 @@ public sealed class RulesTests
     }
   }
 
-  static (int code, string body) Get(int port, string line, string headers = "", string host = null)
+  // A raw request, so the Host and Referer headers are exactly as given.
+  internal static (int code, string body) Get(int port, string line, string headers = "", string host = null)
   {
     using var c = new TcpClient("127.0.0.1", port);
     var s = c.GetStream();
