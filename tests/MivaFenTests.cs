@@ -73,9 +73,12 @@ public sealed class MivaFenTests
     Application.DoEvents();
     Assert.Single(Windows());
 
-    // "Change firm address" forgets the saved address, so the next start asks again.
+    // "Change firm address", on the menu of the page that fills the window, forgets the saved
+    // address, so the next start asks again.
     Program.SaveFirm(Firm);
-    using (Ui.Press("OK")) main.ContextMenuStrip!.Items[0].PerformClick();
+    var menu = main.Controls.OfType<WebView2>().Single().ContextMenuStrip!;
+    menu.Show(main, System.Drawing.Point.Empty);
+    using (Ui.Press("OK")) menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Change firm address").PerformClick();
     Assert.Null(Program.SavedFirm());
   });
 

@@ -106,6 +106,19 @@ internal sealed class MainForm : Form
         c.Show(this);
       };
 
+      // The page fills the window and a right-click brings up the page's own menu, not the
+      // window's, so the window's items are added to the page's.
+      cw.ContextMenuRequested += (_, e) =>
+      {
+        if (ContextMenuStrip == null) return;
+        foreach (ToolStripItem mine in ContextMenuStrip.Items)
+        {
+          var item = env!.CreateContextMenuItem(mine.Text, null, CoreWebView2ContextMenuItemKind.Command);
+          item.CustomItemSelected += (_, _) => mine.PerformClick();
+          e.MenuItems.Add(item);
+        }
+      };
+
       // window.close() on a child window.
       cw.WindowCloseRequested += (_, _) => { if (child) Close(); };
 
