@@ -253,6 +253,7 @@ namespace SolneNix {
             for (int i = 2; File.Exists(path) && i < 100; i++) {
                 path = Inside(SharedDir, stem + " (" + i + ")" + ext);
             }
+            if (File.Exists(path)) { throw new ArgumentException("no free name left for that file"); }
             File.WriteAllBytes(path, data);
             return Path.GetFileName(path);
         }
@@ -480,8 +481,8 @@ namespace SolneNix {
                 }
             } catch { }
             // Later Calls now fail fast. Calls already waiting run to their own timeout unless
-            // Stop fails them first.
-            pipeUp = false;
+            // Stop fails them first. A reader of a pipe that Stop replaced leaves the new one up.
+            if (stream == pipeIn) { pipeUp = false; }
         }
 
         Dictionary<string, object> Call(string method, Dictionary<string, object> prms, int timeoutMs = 20000) {
@@ -635,6 +636,8 @@ namespace SolneNix {
         }
 
         public void Act(string action, Dictionary<string, object> p, int[] c, Dictionary<string, object> result) {
+            // A click without a coordinate clicks at the last position any Mouse call used.
+            if (c == null && action.EndsWith("_click")) { c = new[] { lastX, lastY }; }
             switch (action) {
                 case "screenshot": result["png_b64"] = Screenshot(null); break;
                 case "zoom": {
