@@ -92,16 +92,16 @@ namespace SolneNix
                 return text;
             }
 
-            object ci, cn, cd;
+            object cid, ci, cn, cd;
             // JavaScriptSerializer yields int for integers that fit, so "i" and "n" are checked as
             // int.
-            if (!m.TryGetValue("id", out ci) || !(ci is string) ||
-                !m.TryGetValue("i", out cn) || !(cn is int) ||
-                !m.TryGetValue("n", out cd) || !(cd is int) ||
-                !m.TryGetValue("d", out t) || !(t is string))
+            if (!m.TryGetValue("id", out cid) || !(cid is string) ||
+                !m.TryGetValue("i", out ci) || !(ci is int) ||
+                !m.TryGetValue("n", out cn) || !(cn is int) ||
+                !m.TryGetValue("d", out cd) || !(cd is string))
                 throw new ChunkException("bad chunk");
-            var i = (int)cn;
-            var total = (int)cd;
+            var i = (int)ci;
+            var total = (int)cn;
             // A one-piece chunk never comes from Split, which sends such text unwrapped.
             if (total < 2 || total > Chunk.MaxPieces) throw new ChunkException("bad chunk");
 
@@ -109,14 +109,14 @@ namespace SolneNix
             {
                 // The first piece of a new chunked frame fixes its id and count.
                 if (i != 0) throw new ChunkException("a chunked frame must start at piece 0");
-                id = (string)ci; n = total; parts.Clear(); got = 0;
+                id = (string)cid; n = total; parts.Clear(); got = 0;
             }
             // Requiring i == got rejects gaps, repeats and reordering, along with any change of id
             // or count mid-frame.
-            if ((string)ci != id || total != n || i != got)
+            if ((string)cid != id || total != n || i != got)
                 throw new ChunkException("chunk out of order");
 
-            parts.Append((string)t);
+            parts.Append((string)cd);
             // Piece sizes are not checked on arrival, so the running length bounds the memory
             // held.
             if (parts.Length > Chunk.MaxTotal) throw new ChunkException("chunked frame too large");
