@@ -128,8 +128,8 @@ namespace SolneNix {
             sa.bInheritHandle = true;
             Microsoft.Win32.SafeHandles.SafeFileHandle ourReadH, ourWriteH;
             // The first pipe carries our commands to the browser and the second carries its
-            // replies back. Both are made inheritable here, and 117–118 clear the flag on our
-            // ends, so only the browser's ends can ever be inherited.
+            // replies back. Both are made inheritable here, and SetHandleInformation below clears the
+            // flag on our ends, so only the browser's ends can ever be inherited.
             if (!CreatePipe(out browserRead, out ourWriteH, ref sa, 0) ||
                 !CreatePipe(out ourReadH, out browserWrite, ref sa, 0)) {
                 throw new InvalidOperationException("couldn't open the browser pipe");
@@ -602,8 +602,8 @@ namespace SolneNix {
             if (parts.Count == 0) { return; }
             string key = parts[parts.Count - 1];
             int mod = 0;
-            foreach (string raw2 in parts.GetRange(0, parts.Count - 1)) {
-                string m = raw2.ToLowerInvariant();
+            foreach (string modifier in parts.GetRange(0, parts.Count - 1)) {
+                string m = modifier.ToLowerInvariant();
                 // The bits follow the protocol's modifier mask: Alt 1, Ctrl 2, Meta 4, Shift 8.
                 if (m == "alt") { mod |= 1; }
                 else if (m == "ctrl" || m == "control") { mod |= 2; }
