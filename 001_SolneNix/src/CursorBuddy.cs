@@ -7,7 +7,7 @@ namespace SolneNix
     // A small dot beside the mouse cursor, so the user sees at a glance that Pelnevio is at work.
     class CursorBuddy : LayeredForm
     {
-        const int Size0 = 18, Grown = 28;
+        const int Resting = 18, Grown = 28;
         readonly Timer follow = new Timer { Interval = 40 };
         readonly Timer shrink = new Timer { Interval = 250 };
 
@@ -15,12 +15,12 @@ namespace SolneNix
         {
             BackColor = EdgeGlow.ColorOf(GlowMode.Working);
             Opacity = 0.9;
-            Resize0(Size0);
+            SetDiameter(Resting);
             follow.Tick += (s, e) => Follow();
-            shrink.Tick += (s, e) => { shrink.Stop(); Resize0(Size0); };
+            shrink.Tick += (s, e) => { shrink.Stop(); SetDiameter(Resting); };
         }
 
-        void Resize0(int d)
+        void SetDiameter(int d)
         {
             Size = new Size(d, d);
             using (var p = new GraphicsPath())
@@ -47,7 +47,7 @@ namespace SolneNix
         // A short grow-and-shrink.
         public void Pulse()
         {
-            Resize0(Grown);
+            SetDiameter(Grown);
             shrink.Stop();
             shrink.Start();
         }
