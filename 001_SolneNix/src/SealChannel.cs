@@ -237,8 +237,7 @@ namespace SolneNix
             }
             // Affine x = x2 / z2, with the inverse taken as z2^(P-2) mod P. When z2 is 0 the
             // result is 0 and is rejected below.
-            var rEfl = M(x2 * System.Numerics.BigInteger.ModPow(z2, P - 2, P));
-            var o = ToLe32(rEfl);
+            var o = ToLe32(M(x2 * System.Numerics.BigInteger.ModPow(z2, P - 2, P)));
             bool zero = true;
             // An all-zero output comes from a low-order input point. It is refused so the shared
             // secret is never all zero.
